@@ -640,6 +640,7 @@ namespace TS_Wapper {
                         return false;
                     }
 
+                    m_bUsedTsLib = true;
                     m_pProcThread.Start();
                 }
             }
