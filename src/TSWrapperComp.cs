@@ -69,8 +69,10 @@ namespace TS_Wapper {
                 {
                     iNumError = (int)(m_pTsMuxer->Run(pProgress));
                 }
-                m_sExecuteStaus = ConvertError((MuxCore.TS_Error)iNumError);
-                CheckTsError(iNumError, "CTsMuxer Run error");
+                if (CheckTsError(iNumError, "CTsMuxer Run error"))
+                {
+                    m_sExecuteStaus = MuxStatusCode.MUX_OK;
+                }
             }
             catch (ThreadAbortException)
             {

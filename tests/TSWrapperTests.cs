@@ -277,6 +277,21 @@ public class TSWrapperTests : IDisposable
             () => wrapper.AddEs(Stream(StreamCodingType.MPEG2_VIDEO, 0x1011, Path.Combine(m_Dir, "missing.m2v"))));
         Assert.Equal(MuxStatusCode.MUX_TS_CANNOT_OPEN_FILE, ex.StatusCode);
         Assert.Throws<MuxApplicationException>(() => wrapper.Create());
+
+        // a worker's error ends in the status alone
+        string video = Es("v.m2v", 10);
+        M2TSPram m2ts = new M2TSPram { TSPathName = Path.Combine(m_Dir, "out.m2ts") };
+        AttachM2TSParam attach = new AttachM2TSParam { TSFileName = m2ts.TSPathName, ulRecRate = 48000000 };
+        Assert.True(wrapper.M2TS(ref m2ts) && wrapper.AttachM2ts(ref attach));
+        Assert.True(wrapper.AddEs(Stream(StreamCodingType.MPEG2_VIDEO, 0x1011, video)) && wrapper.AddStcSequence());
+        File.Delete(video);
+        Assert.True(wrapper.Create());
+        int iProgress = 0;
+        while (wrapper.GetProgress(ref iProgress))
+        {
+            Thread.Sleep(10);
+        }
+        Assert.Equal(MuxStatusCode.MUX_FILE_IO_ERROR, wrapper.GetExecuteStatus());
     }
 
     [Fact]
