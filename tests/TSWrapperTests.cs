@@ -54,15 +54,15 @@ public class TSWrapperTests : IDisposable
         if (run)
         {
             Assert.True(m_Wrapper.Create());
-            Wait();
+            Wait(m_Wrapper);
         }
         return output;
     }
 
-    private int Wait()
+    private static int Wait(CTSWrapper wrapper)
     {
         int iProgress = 0;
-        while (m_Wrapper.GetProgress(ref iProgress))
+        while (wrapper.GetProgress(ref iProgress))
         {
             Thread.Sleep(10);
         }
@@ -121,7 +121,7 @@ public class TSWrapperTests : IDisposable
                             Stream(StreamCodingType.AC3_AUDIO, 0x1100, audio));
 
         Assert.Equal(MuxStatusCode.MUX_OK, m_Wrapper.GetExecuteStatus());
-        Assert.Equal(100, Wait());
+        Assert.Equal(100, Wait(m_Wrapper));
         Assert.Empty(m_Errors);
         Assert.False(File.Exists(output + ".log"));
         List<byte[]> packets = Packets(output);
@@ -159,7 +159,7 @@ public class TSWrapperTests : IDisposable
         Assert.True(iPaused < 100);
 
         Assert.True(m_Wrapper.Resume());
-        Assert.Equal(100, Wait());
+        Assert.Equal(100, Wait(m_Wrapper));
         Assert.Equal(MuxStatusCode.MUX_OK, m_Wrapper.GetExecuteStatus());
         Assert.False(m_Wrapper.Pause());
     }
@@ -286,11 +286,7 @@ public class TSWrapperTests : IDisposable
         Assert.True(wrapper.AddEs(Stream(StreamCodingType.MPEG2_VIDEO, 0x1011, video)) && wrapper.AddStcSequence());
         File.Delete(video);
         Assert.True(wrapper.Create());
-        int iProgress = 0;
-        while (wrapper.GetProgress(ref iProgress))
-        {
-            Thread.Sleep(10);
-        }
+        Wait(wrapper);
         Assert.Equal(MuxStatusCode.MUX_FILE_IO_ERROR, wrapper.GetExecuteStatus());
     }
 
@@ -344,7 +340,7 @@ public class TSWrapperTests : IDisposable
         Assert.True(m_Wrapper.AddEs(Stream(StreamCodingType.MPEG2_VIDEO, 0x1011, Es("w.m2v", 300))));
         Assert.True(m_Wrapper.AddStcSequence());
         Assert.True(m_Wrapper.Create());
-        Wait();
+        Wait(m_Wrapper);
 
         Assert.Equal(MuxStatusCode.MUX_OK, m_Wrapper.GetExecuteStatus());
         List<byte[]> connected = Packets(first), packets = Packets(m2ts.TSPathName);
