@@ -502,7 +502,7 @@ namespace TS_Wapper {
                 }
                 // A negative m_CurrentM2ts is the state before M2TS has been called;
                 // m_pM2TSFileName[0] is read further down.
-                if ((m_CurrentM2ts) < 0)
+                if (m_CurrentM2ts < 0)
                 {
                     m_sExecuteStaus = MuxStatusCode.MUX_SYSTEM_BUSY;
                     ThrowMuxErr(m_sExecuteStaus, "Not call M2TS function yet");
@@ -541,7 +541,7 @@ namespace TS_Wapper {
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
                                 m_sExecuteStaus = retCode;
-                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + (int)iNumError);
+                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
 
@@ -553,7 +553,7 @@ namespace TS_Wapper {
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
                                 m_sExecuteStaus = retCode;
-                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + (int)iNumError);
+                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
                             break;
@@ -563,7 +563,7 @@ namespace TS_Wapper {
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
                                 m_sExecuteStaus = retCode;
-                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + (int)iNumError);
+                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
 
@@ -572,7 +572,7 @@ namespace TS_Wapper {
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
                                 m_sExecuteStaus = retCode;
-                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + (int)iNumError);
+                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
                             break;
@@ -582,7 +582,7 @@ namespace TS_Wapper {
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
                                 m_sExecuteStaus = retCode;
-                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + (int)iNumError);
+                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
 
@@ -591,7 +591,7 @@ namespace TS_Wapper {
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
                                 m_sExecuteStaus = retCode;
-                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + (int)iNumError);
+                                ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
                             break;
@@ -607,7 +607,7 @@ namespace TS_Wapper {
                     {
                         retCode = ConvertError((MuxCore.TS_Error)iNumError);
                         m_sExecuteStaus = retCode;
-                        ThrowMuxErr(retCode, "CTsMuxer CreateTS error" + (int)iNumError);
+                        ThrowMuxErr(retCode, "CTsMuxer CreateTS error" + iNumError);
                         return false;
                     }
                     // The create counter is reset only after CreateTS succeeds.
@@ -621,7 +621,7 @@ namespace TS_Wapper {
                     {
                         retCode = ConvertError((MuxCore.TS_Error)iNumError);
                         m_sExecuteStaus = retCode;
-                        ThrowMuxErr(retCode, "CTsMuxer SetCompObject error" + (int)iNumError);
+                        ThrowMuxErr(retCode, "CTsMuxer SetCompObject error" + iNumError);
                         return false;
                     }
                     // Set before the thread starts, so a second Create is refused even while the
