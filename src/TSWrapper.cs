@@ -334,7 +334,7 @@ namespace TS_Wapper {
     public partial class CTSWrapper : CMuxBase, ITSComp
     {
         // for Thread
-        private System.Threading.Thread m_pProcThread;
+        private Thread m_pProcThread;
 
         // for Core
         unsafe private ts_comp.CTsMuxer* m_pTsMuxer;
@@ -630,8 +630,7 @@ namespace TS_Wapper {
 
                     // The rest of the work runs on this named thread, which Pause, Resume and
                     // Termination act on.
-                    ThreadStart ts = new ThreadStart(ProcThreadMain);
-                    m_pProcThread = new System.Threading.Thread(ts);
+                    m_pProcThread = new Thread(ProcThreadMain);
                     m_pProcThread.Name = "TS Create Thread";
                     if (null == m_pProcThread)
                     {
@@ -668,9 +667,7 @@ namespace TS_Wapper {
         /// </summary>
         public override unsafe string GetTSCoreVersionNumber()
         {
-            sbyte* TmpChar = ts_comp.CTsMuxer.GetTSCoreVersionNumber();
-
-            return new string(TmpChar);
+            return new string(ts_comp.CTsMuxer.GetTSCoreVersionNumber());
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public override bool Clean()
@@ -897,8 +894,7 @@ namespace TS_Wapper {
 
                 // Releases the ANSI copy made by StringToHGlobalAnsi; pchSrc must not be used
                 // after this.
-                IntPtr Temp = new IntPtr(pchSrc);
-                Marshal.FreeHGlobal(Temp);
+                Marshal.FreeHGlobal(strSrcp);
             }
             catch (Exception pEx)
             {
