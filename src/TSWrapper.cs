@@ -351,7 +351,7 @@ namespace TS_Wapper {
         private cstc.CProgress m_pProgress;
 
         // for Error
-        private MuxStatusCode m_sExecuteStaus;
+        private MuxStatusCode m_sExecuteStatus;
 
 
         private bool m_bAddStcSequenceDone;
@@ -420,7 +420,7 @@ namespace TS_Wapper {
             {
                 // MuxApplicationException is passed through unchanged so the caller still sees it.
                 // Every other exception is reported as MUX_FILE_IO_ERROR and also stored in
-                // m_sExecuteStaus.
+                // m_sExecuteStatus.
                 if (pEx.GetType().Equals(typeof(MuxApplicationException)))
                 {
                     //ここで捕まえてはいけない
@@ -428,7 +428,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     Ret = MuxStatusCode.MUX_FILE_IO_ERROR;
                 }
@@ -496,29 +496,29 @@ namespace TS_Wapper {
                 //ワーカースレッドがAliveの時は禁止
                 if (m_pProcThread != null && true == m_pProcThread.IsAlive)
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_SYSTEM_BUSY;
-                    ThrowMuxErr(m_sExecuteStaus, "The Mux function under processing is not completed");
+                    m_sExecuteStatus = MuxStatusCode.MUX_SYSTEM_BUSY;
+                    ThrowMuxErr(m_sExecuteStatus, "The Mux function under processing is not completed");
                     return false;
                 }
                 // A negative m_CurrentM2ts is the state before M2TS has been called;
                 // m_pM2TSFileName[0] is read further down.
                 if (m_CurrentM2ts < 0)
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_SYSTEM_BUSY;
-                    ThrowMuxErr(m_sExecuteStaus, "Not call M2TS function yet");
+                    m_sExecuteStatus = MuxStatusCode.MUX_SYSTEM_BUSY;
+                    ThrowMuxErr(m_sExecuteStatus, "Not call M2TS function yet");
                     return false;
                 }
                 if ((0 == m_CurrentM2ts) && (false == m_bAlreadyAttached))
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_SYSTEM_BUSY;
-                    ThrowMuxErr(m_sExecuteStaus, "There is no attached M2TS.");
+                    m_sExecuteStatus = MuxStatusCode.MUX_SYSTEM_BUSY;
+                    ThrowMuxErr(m_sExecuteStatus, "There is no attached M2TS.");
                     return false;
                 }
                 // Create may run only once per Clean; Clean resets m_bCreateDone.
                 if (true == m_bCreateDone)
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_SYSTEM_BUSY;
-                    ThrowMuxErr(m_sExecuteStaus, "The Create function was already performed");
+                    m_sExecuteStatus = MuxStatusCode.MUX_SYSTEM_BUSY;
+                    ThrowMuxErr(m_sExecuteStatus, "The Create function was already performed");
                     return false;
                 }
 
@@ -540,7 +540,7 @@ namespace TS_Wapper {
                             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                                m_sExecuteStaus = retCode;
+                                m_sExecuteStatus = retCode;
                                 ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
@@ -552,7 +552,7 @@ namespace TS_Wapper {
                             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                                m_sExecuteStaus = retCode;
+                                m_sExecuteStatus = retCode;
                                 ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
@@ -562,7 +562,7 @@ namespace TS_Wapper {
                             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                                m_sExecuteStaus = retCode;
+                                m_sExecuteStatus = retCode;
                                 ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
@@ -571,7 +571,7 @@ namespace TS_Wapper {
                             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                                m_sExecuteStaus = retCode;
+                                m_sExecuteStatus = retCode;
                                 ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
@@ -581,7 +581,7 @@ namespace TS_Wapper {
                             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                                m_sExecuteStaus = retCode;
+                                m_sExecuteStatus = retCode;
                                 ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
@@ -590,7 +590,7 @@ namespace TS_Wapper {
                             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                             {
                                 retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                                m_sExecuteStaus = retCode;
+                                m_sExecuteStatus = retCode;
                                 ThrowMuxErr(retCode, "CTsMuxer SetTsInfo error" + iNumError);
                                 return false;
                             }
@@ -606,7 +606,7 @@ namespace TS_Wapper {
                     if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                     {
                         retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                        m_sExecuteStaus = retCode;
+                        m_sExecuteStatus = retCode;
                         ThrowMuxErr(retCode, "CTsMuxer CreateTS error" + iNumError);
                         return false;
                     }
@@ -620,7 +620,7 @@ namespace TS_Wapper {
                     if (iNumError != (int)MuxCore.TS_Error.TS_OK)
                     {
                         retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                        m_sExecuteStaus = retCode;
+                        m_sExecuteStatus = retCode;
                         ThrowMuxErr(retCode, "CTsMuxer SetCompObject error" + iNumError);
                         return false;
                     }
@@ -634,8 +634,8 @@ namespace TS_Wapper {
                     m_pProcThread.Name = "TS Create Thread";
                     if (null == m_pProcThread)
                     {
-                        m_sExecuteStaus = MuxStatusCode.MUX_HEAP_ALLOC_ERROR;
-                        ThrowMuxErr(m_sExecuteStaus, "Fail to create thread.");
+                        m_sExecuteStatus = MuxStatusCode.MUX_HEAP_ALLOC_ERROR;
+                        ThrowMuxErr(m_sExecuteStatus, "Fail to create thread.");
                         return false;
                     }
 
@@ -654,7 +654,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     Ret = false;
                 }
@@ -690,7 +690,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -726,7 +726,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -762,7 +762,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -808,7 +808,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -905,7 +905,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     iLen = -1;
                 }

@@ -27,7 +27,7 @@ namespace TS_Wapper {
             m_pM2TSFileName = new String[1];
             m_bAlreadyAttached = false;
             m_pProgress = new cstc.CProgress();
-            m_sExecuteStaus = MuxStatusCode.MUX_OK;
+            m_sExecuteStatus = MuxStatusCode.MUX_OK;
             m_bAddStcSequenceDone = false;
             m_CurrentCreate = 0;
             m_CurrentM2ts = -1;
@@ -71,7 +71,7 @@ namespace TS_Wapper {
                 }
                 if (CheckTsError(iNumError, "CTsMuxer Run error"))
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_OK;
+                    m_sExecuteStatus = MuxStatusCode.MUX_OK;
                 }
             }
             catch (ThreadAbortException)
@@ -83,7 +83,7 @@ namespace TS_Wapper {
                 // No exception leaves the worker: without an error delegate the status alone tells.
                 if (!pEx.GetType().Equals(typeof(MuxApplicationException)))
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     if (m_pErrorDelegate != null)
                     {
                         ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
@@ -105,7 +105,7 @@ namespace TS_Wapper {
             if (iNumError != (int)MuxCore.TS_Error.TS_OK)
             {
                 MuxStatusCode retCode = ConvertError((MuxCore.TS_Error)iNumError);
-                m_sExecuteStaus = retCode;
+                m_sExecuteStatus = retCode;
                 ThrowMuxErr(retCode, strMessage + iNumError);
                 return false;
             }
@@ -124,7 +124,7 @@ namespace TS_Wapper {
 
         public MuxStatusCode GetExecuteStatus()
         {
-            return m_sExecuteStaus;
+            return m_sExecuteStatus;
         }
 
         // ------------------------------------
@@ -153,7 +153,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -178,7 +178,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -218,7 +218,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -252,7 +252,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -280,7 +280,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -314,7 +314,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -333,8 +333,8 @@ namespace TS_Wapper {
             {
                 if (m_CurrentM2ts < 0)
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_TS_INVALID_M2TS_ORDER;
-                    ThrowMuxErr(m_sExecuteStaus, "Not call M2TS function yet");
+                    m_sExecuteStatus = MuxStatusCode.MUX_TS_INVALID_M2TS_ORDER;
+                    ThrowMuxErr(m_sExecuteStatus, "Not call M2TS function yet");
                     return false;
                 }
                 sbyte* pchTSFileName = stackalloc sbyte[MAX_PATH];
@@ -356,7 +356,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -384,7 +384,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -409,7 +409,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -440,7 +440,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                     bRet = false;
                 }
@@ -466,7 +466,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                 }
             }
@@ -492,7 +492,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                 }
             }
@@ -522,7 +522,7 @@ namespace TS_Wapper {
                 }
                 else
                 {
-                    m_sExecuteStaus = MuxStatusCode.MUX_FILE_IO_ERROR;
+                    m_sExecuteStatus = MuxStatusCode.MUX_FILE_IO_ERROR;
                     ThrowMuxErr(MuxStatusCode.MUX_FILE_IO_ERROR, pEx.Message);
                 }
             }
